@@ -83,19 +83,16 @@ namespace DTBOPatch.Tests
             // Table header, then one 32-byte entry per blob
             uint totalSize = (uint)(32 + 2 * 32 + first.Length + second.Length);
             List<byte> image = new List<byte>();
-            foreach (uint word in new uint[] { 0xD7B7AB1E, totalSize, 32, 32, 2, 32, 2048, 0 }) {
-                image.AddRange(BigEndian(word));
-            }
-            foreach (uint word in new uint[] { (uint)first.Length, 96, 0, 0, 0, 0, 0, 0, (uint)second.Length, (uint)(96 + first.Length), 1, 0, 0, 0, 0, 0 }) {
-                image.AddRange(BigEndian(word));
-            }
+            image.AddRange(BigEndian(0xD7B7AB1E, totalSize, 32, 32, 2, 32, 2048, 0));
+            image.AddRange(BigEndian((uint)first.Length, 96, 0, 0, 0, 0, 0, 0));
+            image.AddRange(BigEndian((uint)second.Length, (uint)(96 + first.Length), 1, 0, 0, 0, 0, 0));
             image.AddRange(first);
             image.AddRange(second);
             return image.ToArray();
         }
 
-        static byte[] BigEndian(uint value) {
-            return BitConverter.GetBytes(value).Reverse().ToArray();
+        static byte[] BigEndian(params uint[] words) {
+            return words.SelectMany(word => BitConverter.GetBytes(word).Reverse()).ToArray();
         }
 
         /// <summary>
@@ -127,9 +124,7 @@ namespace DTBOPatch.Tests
             }
 
             public Blob Prop(string name, byte[] value) {
-                foreach (uint word in new uint[] { 3, (uint)value.Length, (uint)strings.Count }) {
-                    structs.AddRange(BigEndian(word));
-                }
+                structs.AddRange(BigEndian(3, (uint)value.Length, (uint)strings.Count));
                 strings.AddRange(Encoding.ASCII.GetBytes(name + "\0"));
                 Padded(value);
                 return this;
@@ -141,9 +136,7 @@ namespace DTBOPatch.Tests
                 // version, last_comp_version, boot_cpuid_phys, size_dt_strings, size_dt_struct
                 uint totalSize = (uint)(40 + structs.Count + strings.Count);
                 List<byte> blob = new List<byte>();
-                foreach (uint word in new uint[] { 0xD00DFEED, totalSize, 40, (uint)(40 + structs.Count), 40, 17, 16, 0, (uint)strings.Count, (uint)structs.Count }) {
-                    blob.AddRange(BigEndian(word));
-                }
+                blob.AddRange(BigEndian(0xD00DFEED, totalSize, 40, (uint)(40 + structs.Count), 40, 17, 16, 0, (uint)strings.Count, (uint)structs.Count));
                 blob.AddRange(structs);
                 blob.AddRange(strings);
                 return blob.ToArray();
