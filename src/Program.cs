@@ -22,18 +22,16 @@ namespace DTBOPatch
         /// every struct lists its fields at mirrored offsets.
         /// </summary>
         static T ByteArrayToStructure<T>(byte[] bytes) where T : struct {
-            T stuff;
             // Pinning keeps the array from moving while its address is read; the finally block
             // always frees the handle.
             GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
             try {
-                stuff = (T)Marshal.PtrToStructure(
+                return (T)Marshal.PtrToStructure(
                     handle.AddrOfPinnedObject(),
                     typeof(T));
             } finally {
                 handle.Free();
             }
-            return stuff;
         }
 
         static void Main(string[] args) {
