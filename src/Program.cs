@@ -159,7 +159,7 @@ namespace DTBOPatch
                         }
 
                         // This is probably a node we want to patch?
-                        if (nodes.Any(cl => entries.Contains(cl))) {
+                        if (nodes.Any(node => entries.Contains(node))) {
                             if (name.Equals(targetFramerate)) {
                                 uint framerateHz = BitConverter.ToUInt32(value.Reverse().ToArray(), 0);
 
