@@ -184,7 +184,7 @@ namespace DTBOPatch
                                 // Scales the clock rate in proportion to the frame rate. Example:
                                 // 60 to 90 Hz turns a clock rate of 1000 into 1500; the fraction
                                 // is truncated.
-                                uint targetClockrateHz = (uint)(((double)targetFramerateHz / (double)minimumFramerate) * clockrateHz);
+                                uint targetClockrateHz = (uint)(((double)targetFramerateHz / minimumFramerate) * clockrateHz);
 
                                 uint valueOffset = (uint)(dtTableEntry.dt_offset + dtHeader.off_dt_struct + offset);
                                 for (int valueIterator = 0; valueIterator < 4; valueIterator++) {
